@@ -1,0 +1,28 @@
+using System;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Content;
+
+namespace AvaGlide.Gameplay
+{
+	/// <summary>
+	/// StateCount is a count for sizing arrays, not a real state.
+	/// </summary>
+	internal enum ChallengeState { PreGame, InProgress, Failed, Completed, StateCount };
+
+	/// <summary>
+	/// Each mode has its own bit so played modes can be OR-ed into one value.
+	/// </summary>
+	[Flags]
+	internal enum ChallengeTypesPlayedFlags
+	{
+		RingRush        = 1 << 0,
+		Delivery        = 1 << 1,
+		Collector       = 1 << 2,
+		CoopRingRush    = 1 << 3,
+		CoopDelivery    = 1 << 4,
+		CoopCollector   = 1 << 5,
+		VsRingRush      = 1 << 6,
+		VsDelivery      = 1 << 7,
+		VsCollector     = 1 << 8
+	};
+}

@@ -2,7 +2,6 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
 using DPSF.ParticleSystems;
-using Lemma.Util;
 using Fentato.Engine;
 
 namespace DPSF.ParticleSystems

@@ -4,7 +4,6 @@ using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
 using DPSF;
 using DPSF.ParticleSystems;
-using Lemma.Util;
 using Fentato.Engine;
 
 namespace DPSF.ParticleSystems

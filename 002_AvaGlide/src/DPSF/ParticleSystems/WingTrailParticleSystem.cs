@@ -7,6 +7,7 @@ using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 
 using DPSF;
+using Fentato.Engine;
 
 
 namespace DPSF.ParticleSystems

@@ -8,7 +8,6 @@ using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Net;
-using Microsoft.Xna.Framework.Storage;
 
 using SynapseGaming.LightingSystem.Core;
 using SynapseGaming.LightingSystem.Rendering;
@@ -364,7 +363,7 @@ namespace AvaGlide
             TimeSpan diff = DateTime.Now.Subtract(realTimeStartOfGame);
             // The Instance check keeps the upsell screen from being stacked again while one is
             // already showing.
-            if (Guide.IsTrialMode && diff.Seconds > UpsellScreen.TIME_TO_SHOW && UpsellScreen.Instance == null)
+            if (Guide.IsTrialMode && diff.TotalSeconds > UpsellScreen.TIME_TO_SHOW && UpsellScreen.Instance == null)
             {
                 UpsellScreen upsell = new UpsellScreen();
                 // Players cannot dismiss this upsell to keep playing.
@@ -523,7 +522,7 @@ namespace AvaGlide
                     PseudoRandom.Next(-(float)Math.PI / 2, (float)Math.PI / 2),
                     PseudoRandom.Next(-(float)Math.PI / 2, (float)Math.PI / 2),
                     PseudoRandom.Next(-(float)Math.PI / 2, (float)Math.PI / 2));
-                    crumb = Matrix.Transform(crumb, rot);
+                    crumb = crumb * Matrix.CreateFromQuaternion(rot);
                     crumb.Translation = Vector3.Lerp(posStart, posEnd, interp);
                     // A jitter of up to 5 units on each axis is added after the interpolated
                     // position, so crumbs scatter around the straight line to the chosen corner.

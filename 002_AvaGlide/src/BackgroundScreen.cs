@@ -7,7 +7,6 @@ using Microsoft.Xna.Framework.Input;
 using Fentato.Engine;
 using AvaGlide.Gameplay;
 using AvaGlide.HUD;
-using AvaGlide.AbstractLayer.Input;
 
 // we need to explicitly specify that we want to use the XNA Color instead of the SunBurn one
 using Color = Microsoft.Xna.Framework.Color;

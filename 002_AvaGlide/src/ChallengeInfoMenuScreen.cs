@@ -282,7 +282,7 @@ namespace AvaGlide
             {
                 // Any player may press the action, but only the controlling player toggles the
                 // ghost.
-                if (input.IsExtendedAction(ControllingPlayer, ref player))
+                if (input.IsExtendedAction(ControllingPlayer, out player))
                 {
                     if (player == ControllingPlayer)
                     {

@@ -312,9 +312,9 @@ namespace AvaGlide
                         //of highscores is stored
                         GamerManager.Instance.CurrentPlayer = 0;
 
-                        // Any arrangement except top-and-bottom uses the split-screen gameplay
-                        // screen. Top-and-bottom uses the ordinary GameplayScreen.
-                        if (GamerManager.Instance.ScreenArrangement != CameraArrangement.TopAndBottom)
+                        // Any arrangement except a single view uses the split-screen gameplay
+                        // screen. Hot-seat's single view uses the ordinary GameplayScreen.
+                        if (GamerManager.Instance.ScreenArrangement != CameraArrangement.Single)
                         {
                             GameplaySplitScreen screen = new GameplaySplitScreen(levelName, weatherName, eventName, 0, "Music_Gameplay1", GamerManager.Instance.ScreenArrangement);
                             LoadingScreen.Load(ScreenManager, true, hintsAndTips, (PlayerIndex?)e.PlayerIndex, screen);

@@ -943,7 +943,7 @@ namespace AvaGlide
                 BaseCamera cam = CameraManager.Instance.CurrentCamera;
                 float oldAngle = hudUpdateInfo.thermalCentreAngle;
                 float angle;
-                cam.WorldToScreen(worldPos, ref screenPos, out angle);
+                cam.WorldToScreen(worldPos, out screenPos, out angle);
 
                 // Angle is away from the -y axis and clockwise, on a LH system
                 if (angle > MathHelper.ToRadians(45))

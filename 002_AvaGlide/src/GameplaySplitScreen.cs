@@ -18,6 +18,20 @@ using AvaGlide.HUD;
 namespace AvaGlide
 {
     /// <summary>
+    /// Indices for the split screen: Player1/Player2 index the per-player arrays, Chase1/Chase2 a
+    /// player's chase cameras, and Chase1 to Chase3 the CurrentCameras slots (player 2 uses Chase2
+    /// in a vertical split and Chase3 in a horizontal one).
+    /// </summary>
+    enum CameraIndices
+    {
+        Player1 = 0,
+        Player2 = 1,
+        Chase1 = 0,
+        Chase2 = 1,
+        Chase3 = 2
+    }
+
+    /// <summary>
     /// This screen implements the actual game logic.
     /// </summary>
     class GameplaySplitScreen : GameScreen
@@ -192,7 +206,7 @@ namespace AvaGlide
             worldMatrix.Decompose(out scale, out rotation, out worldTranslation);
             Matrix worldTransform = Matrix.CreateFromQuaternion(rotation);
             Vector3 orientationAng = Vector3.Zero;
-            MatrixHelper.ToYawPitchRoll(worldTransform, ref orientationAng.Y, ref orientationAng.X, ref orientationAng.Z);
+            MatrixHelper.ToYawPitchRoll(worldTransform, out orientationAng.Y, out orientationAng.X, out orientationAng.Z);
 
             cameras = new ChaseCamera[2, 2];
             cameras[(int)CameraIndices.Player1, (int)CameraIndices.Chase1] = new ChaseCamera(worldMatrix.Translation, orientationAng, worldMatrix.Up, new Vector3(0, 4.0f * CAMERA_YSCALE, -20.0f * CAMERA_XSCALE), new Vector3(0, 4.0f * CAMERA_YSCALE, 0 * CAMERA_XSCALE), 3000.0f, 300.0f, 10.0f);
@@ -1023,7 +1037,7 @@ namespace AvaGlide
                 BaseCamera cam = cameras[player, selectedCameraIDs[player]];
                 float previousAngle = info.thermalCentreAngle;
                 float screenAngle = 0.0f;
-                cam.WorldToScreen(targetPos, ref screenRight, ref screenAngle);
+                cam.WorldToScreen(targetPos, out screenRight, out screenAngle);
                 info.thermalCentreAngle = screenAngle;
 
                 // Clamps the thermal arrow to plus or minus 0.7853982 rad (pi/4, 45 degrees) from
@@ -1126,7 +1140,7 @@ namespace AvaGlide
             bool becameDisconnected = !gamePadState.IsConnected && input.GamePadWasConnected[playerIndex];
 
             PlayerIndex player = PlayerIndex.One;
-            if ((input.IsPauseGame((PlayerIndex)playerIndex, ref player)) || becameDisconnected)
+            if ((input.IsPauseGame((PlayerIndex)playerIndex, out player)) || becameDisconnected)
             {
                 if (!IsExiting)
                 {
@@ -1142,7 +1156,7 @@ namespace AvaGlide
                 player = PlayerIndex.One;
                 // The Back toggle applies only if the press came from this player's own
                 // controller.
-                if ((input.IsNewButtonPress(Buttons.Back, (PlayerIndex)playerIndex, ref player)) && (playerIndex == (int)player))
+                if ((input.IsNewButtonPress(Buttons.Back, (PlayerIndex)playerIndex, out player)) && (playerIndex == (int)player))
                 {
                     hudUpdateInfo.drawHUD = !hudUpdateInfo.drawHUD;
                 }

@@ -27,10 +27,10 @@ namespace AvaGlide
 
             // Create our menu entries.
             MenuEntry credits, controlsHelp, options, howToPlay;
-            howToPlay = new MenuEntry("How To Play", "Learn how to fly a hang glider.", true, true);
-            controlsHelp = new MenuEntry("Controls", "View the controller layout.", true, true);
-            options = new MenuEntry("Options", "Adjust game and sound settings.", true, true);
-            credits = new MenuEntry("Credits", "See our names scroll up the screen!", true, true);
+            howToPlay = new MenuEntry("How To Play", "Learn how to fly a hang glider.", true, true, false);
+            controlsHelp = new MenuEntry("Controls", "View the controller layout.", true, true, false);
+            options = new MenuEntry("Options", "Adjust game and sound settings.", true, true, false);
+            credits = new MenuEntry("Credits", "See our names scroll up the screen!", true, true, false);
 
             // Hook up menu event handlers.
             howToPlay.Selected += HowToPlayMenuEntrySelected;

@@ -10,6 +10,17 @@ using Fentato.Engine;
 
 namespace AvaGlide
 {
+    /// <summary>
+    /// The slots of a menu's button prompt row, indices into buttonMessages, buttonIcons and
+    /// buttonAvailable.
+    /// </summary>
+    enum Button { Navigate, Modify, Select, Other, Cancel };
+
+    /// <summary>
+    /// The same prompt slots lettered in order from the left: A is the up/down prompt, B the
+    /// left/right prompt.
+    /// </summary>
+    enum ButtonFunction { A, B, C, D, E };
 
     /// <summary>
     /// Base for list menus. It remembers the last chosen entry per screen class across instances.
@@ -406,6 +417,24 @@ namespace AvaGlide
             }
 
             spriteBatch.End();
+        }
+
+        /// <summary>
+        /// Draws a string over a one pixel (scaled) outline of four offset copies in the outline
+        /// colour, into the already begun ScreenManager.SpriteBatch. The parameters follow
+        /// SpriteBatch.DrawString.
+        /// </summary>
+        protected void DrawOutlinedString(SpriteFont font, string text, Vector2 position, Color color,
+            float rotation, Vector2 origin, float scale, float layerDepth, Color outlineColor)
+        {
+            SpriteBatch spriteBatch = ScreenManager.SpriteBatch;
+            float border = scale;
+
+            spriteBatch.DrawString(font, text, position + new Vector2(border, border), outlineColor, rotation, origin, scale, SpriteEffects.None, layerDepth);
+            spriteBatch.DrawString(font, text, position + new Vector2(-border, -border), outlineColor, rotation, origin, scale, SpriteEffects.None, layerDepth);
+            spriteBatch.DrawString(font, text, position + new Vector2(-border, border), outlineColor, rotation, origin, scale, SpriteEffects.None, layerDepth);
+            spriteBatch.DrawString(font, text, position + new Vector2(border, -border), outlineColor, rotation, origin, scale, SpriteEffects.None, layerDepth);
+            spriteBatch.DrawString(font, text, position, color, rotation, origin, scale, SpriteEffects.None, layerDepth);
         }
     }
 }

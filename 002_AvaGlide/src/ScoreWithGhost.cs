@@ -4,7 +4,6 @@ namespace AvaGlide
     using Microsoft.Xna.Framework;
     using Fentato.Engine;
     using Microsoft.Xna.Framework.GamerServices;
-    using Fentato.Engine.IO;
     using Ionic.Zlib;
     using Microsoft.Xna.Framework.Audio;
     #endregion

@@ -122,7 +122,7 @@ namespace AvaGlide
                 {
                     // Dropping into the game!
                     SoundManager.Instance.PlayCue("MenuSelect");
-                    ScreenManager.AddScreen(new LevelSelectMenuScreen(), ControllingPlayer);
+                    ScreenManager.AddScreen(new LevelSelectMenuScreen(null), ControllingPlayer);
                     ExitScreen();
                 }
             }            

@@ -211,8 +211,6 @@ namespace Fentato.Engine
 
         public void Update2D(GameTime gameTime, Vector2 listenerPosition)
         {
-            BaseCamera camera = CameraManager2D.Instance.CurrentCamera;
-
             AudioListener audioListener = this.audioListeners[0];
             // Overwritten every frame. Velocity stays zero, so the listener adds no Doppler shift.
             audioListener.Position = new Vector3(listenerPosition, this.verticalHeight2D);

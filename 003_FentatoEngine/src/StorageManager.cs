@@ -154,14 +154,14 @@ namespace Fentato.Engine
                 LoadSettingsASAP();
                 deviceRejected = false;
             };
-            device.DeviceSelectorCanceled += delegate(Object s, SaveDeviceEventArgs e)
+            device.DeviceSelectorCanceled += delegate(object s, SaveDeviceEventArgs e)
             {
                 // Prompt makes EasyStorage ask again, and the flag records the refusal. A later
                 // selection clears it.
                 e.Response = SaveDeviceEventResponse.Prompt;
                 deviceRejected = true;
             };
-            device.DeviceDisconnected += delegate(Object s, SaveDeviceEventArgs e)
+            device.DeviceDisconnected += delegate(object s, SaveDeviceEventArgs e)
             {
                 e.Response = SaveDeviceEventResponse.Prompt;
             };
@@ -1030,14 +1030,14 @@ namespace Fentato.Engine
                     LoadPlayerSettingsASAP(player);
                     playerDeviceRejected[(int)player] = false;
                 };
-                device.DeviceSelectorCanceled += delegate(Object s, SaveDeviceEventArgs e)
+                device.DeviceSelectorCanceled += delegate(object s, SaveDeviceEventArgs e)
                 {
                     // prevents the storage device selector from poping up during boot up
                     e.Response = SaveDeviceEventResponse.Nothing;
                     // When PlayerToPrompt is null, GetValueOrDefault gives index 0.
                     playerDeviceRejected[(int)e.PlayerToPrompt.GetValueOrDefault()] = true;
                 };
-                device.DeviceDisconnected += delegate(Object s, SaveDeviceEventArgs e)
+                device.DeviceDisconnected += delegate(object s, SaveDeviceEventArgs e)
                 {
                     // prevents the storage device selector from poping up during boot up
                     e.Response = SaveDeviceEventResponse.Nothing;

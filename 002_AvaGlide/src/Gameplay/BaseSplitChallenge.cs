@@ -14,7 +14,7 @@ using Jitter;
 using Jitter.Dynamics;
 
 using Fentato.Engine;
-using AvaGlide.HUD;
+using global::AvaGlide.HUD;
 #endregion
 
 /// <summary>
@@ -51,6 +51,10 @@ private HUD.HUDSpeed[] speedHUDs;
 protected HUD.HUDRespawnCountdown[] respawnHUDs;
 protected ChallengeState[] playerStates = new ChallengeState[2];
 protected HUDUpdateInfo[] updateInfos;
+/// <summary>
+/// Number of players sharing the split screen, which sizes the per-player arrays.
+/// </summary>
+protected int numPlayers = 2;
 /// <summary>
 /// -1 means nothing stored yet for that player; otherwise the slot written last.
 /// </summary>

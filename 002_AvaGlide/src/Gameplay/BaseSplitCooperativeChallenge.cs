@@ -9,7 +9,7 @@ using Microsoft.Xna.Framework.Content;
 using Jitter.Dynamics;
 
 using Fentato.Engine;
-using AvaGlide.HUD;
+using global::AvaGlide.HUD;
 #endregion
 
 class BaseSplitCooperativeChallenge : BaseSplitChallenge

@@ -6,11 +6,9 @@ using Fentato.Engine;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework;
 using Jitter.LinearMath;
-using AvaGlide.Physics;
 using SynapseGaming.LightingSystem.Rendering;
 using AvaGlide.HUD;
 using Microsoft.Xna.Framework.Graphics;
-using SunBurn.ProjectManagement;
 using Microsoft.Xna.Framework.GamerServices;
 
 namespace AvaGlide.Gameplay
@@ -197,7 +195,7 @@ namespace AvaGlide.Gameplay
             CurrentState = ChallengeState.PreGame;
 
             // Only player one's reset touches the shared post-game HUD.
-            if (GamerManager.Instance.CurrentPlayer == PlayerIndex.One)
+            if (GamerManager.Instance.CurrentPlayer == 0)
             {
                 hudPostGame.Reset();
             }
@@ -318,8 +316,8 @@ namespace AvaGlide.Gameplay
 
             Vector2 convertedPosition = Vector2.Zero;
             // WorldToScreen also writes the target's angle straight into the info array through
-            // the ref argument.
-            bool closer = camera.WorldToScreen(targetPosition, ref convertedPosition, ref info.nearestTargetAngle[target]);
+            // the out argument.
+            bool closer = camera.WorldToScreen(targetPosition, out convertedPosition, out info.nearestTargetAngle[target]);
 
             // Only show the target inside the compass when close (on front half of yourself)
             info.showNearestTargetInsideCompass[target] = false;

@@ -5,9 +5,10 @@ using Microsoft.Xna.Framework.Content;
 namespace AvaGlide.Gameplay
 {
 	/// <summary>
-	/// StateCount is a count for sizing arrays, not a real state.
+	/// StateCount is a count for sizing arrays, not a real state. NotStarted and Setup are other
+	/// names for PreGame, the hold before the start.
 	/// </summary>
-	internal enum ChallengeState { PreGame, InProgress, Failed, Completed, StateCount };
+	internal enum ChallengeState { PreGame, InProgress, Failed, Completed, StateCount, NotStarted = PreGame, Setup = PreGame };
 
 	/// <summary>
 	/// Each mode has its own bit so played modes can be OR-ed into one value.
@@ -15,6 +16,8 @@ namespace AvaGlide.Gameplay
 	[Flags]
 	internal enum ChallengeTypesPlayedFlags
 	{
+		None            = 0,
+		NONE            = None,
 		RingRush        = 1 << 0,
 		Delivery        = 1 << 1,
 		Collector       = 1 << 2,

@@ -351,8 +351,8 @@ namespace AvaGlide.Gameplay
                     {
                         // Hitting anything other than a platform or terrain knocks a delivered
                         // crate loose and wakes it again.
-                        if ((CollisionTag)otherBody.Tag != CollisionTag.Platform &&
-                            (CollisionTag)otherBody.Tag != CollisionTag.Terrain)
+                        if ((int)otherBody.Tag != CollisionTag.Platform &&
+                            (int)otherBody.Tag != CollisionTag.Terrain)
                         {
                             if (Delivered)
                             {
@@ -362,12 +362,12 @@ namespace AvaGlide.Gameplay
                         }
 
                         // Ignore the glider
-                        if ((CollisionTag)otherBody.Tag == CollisionTag.Glider)
+                        if ((int)otherBody.Tag == CollisionTag.Glider)
                         {
                             return;
                         }
 
-                        if ((CollisionTag)otherBody.Tag == CollisionTag.Platform)
+                        if ((int)otherBody.Tag == CollisionTag.Platform)
                         {
                             hitPlatform = true;
                         }

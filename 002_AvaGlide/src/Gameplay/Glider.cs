@@ -406,7 +406,7 @@ namespace AvaGlide.Gameplay
             {
                 // Setting the orientation rewrites the Euler angles, so the derived matrices must
                 // be rebuilt at once. Otherwise Up, Forward and Transform would be stale.
-                MatrixHelper.ToYawPitchRoll(value, ref currentState.angles.Y, ref currentState.angles.X, ref currentState.angles.Z);
+                MatrixHelper.ToYawPitchRoll(value, out currentState.angles.Y, out currentState.angles.X, out currentState.angles.Z);
                 UpdateDerivedState();
             }
         }
@@ -1523,7 +1523,7 @@ namespace AvaGlide.Gameplay
                 reInitTransform.Value.Decompose(out scale, out rotation, out translation);
                 rotationMatrix = Matrix.CreateFromQuaternion(rotation);
 
-                MatrixHelper.ToYawPitchRoll(rotationMatrix, ref angles.Y, ref angles.X, ref angles.Z);
+                MatrixHelper.ToYawPitchRoll(rotationMatrix, out angles.Y, out angles.X, out angles.Z);
 
                 ReInitialize(translation, angles);
 

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
-using Microsoft.Xna.Framework.Storage;
 using Microsoft.Xna.Framework.Content;
 using Fentato.Engine;
 using SynapseGaming.LightingSystem.Animation;

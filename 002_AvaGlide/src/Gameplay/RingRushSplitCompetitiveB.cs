@@ -5,9 +5,7 @@ using Microsoft.Xna.Framework.Graphics;
 using Jitter.Dynamics;
 using Fentato.Engine;
 using AvaGlide;
-using AvaGlide.Actors;
 using AvaGlide.HUD;
-using AvaGlide.Scene;
 using SynapseGaming.LightingSystem.Core;
 
 namespace AvaGlide.Gameplay

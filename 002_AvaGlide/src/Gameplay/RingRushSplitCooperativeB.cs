@@ -298,7 +298,7 @@ namespace AvaGlide.Gameplay
                 if (!currentRing.Visible || currentRing.Scale < 1) continue;
 
                 Ring.PassedResult result = currentRing.Passed(previousGliderPosition, correctedGliderPosition, allowNearMisses);
-                if (result == Ring.PassedResult.NotPassed ||
+                if (result != Ring.PassedResult.Passed && result != Ring.PassedResult.NearMiss ||
                     ( allowNearMisses == false && result != Ring.PassedResult.Passed )) continue;
                     
                 passedAnyRings = true;

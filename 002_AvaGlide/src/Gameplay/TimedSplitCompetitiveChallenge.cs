@@ -18,10 +18,6 @@ namespace AvaGlide.Gameplay
 	{
 		#region Data members
 
-		/// <summary>
-		/// Reset clears this array, but the time-bank logic reads timeAddedBanks, which Reset
-		/// leaves alone.
-		/// </summary>
 		private float[] timesAddedBank = new float[2];
 
 		protected float[] timeLimits = new float[2];
@@ -157,7 +153,7 @@ namespace AvaGlide.Gameplay
 			previousMessageNumber = -1;
 			for (int i = 0; i < 2; i++)
 			{
-				timesAddedBank[i] = 0.0f;
+				timeAddedBanks[i] = 0.0f;
 				timeLimits[i] = originalTimeLimit;
 			}
 

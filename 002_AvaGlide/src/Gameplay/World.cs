@@ -1472,11 +1472,10 @@ namespace AvaGlide.Gameplay
             this.thermalSpiralsVertexBuffer.SetData<Matrix>(0, this.thermalTransforms, 0,
                 this.visibleThermalModelsCount, instanceVertexDeclaration.VertexStride, SetDataOptions.Discard);
 
-            // The second Discard write also renames the buffer. It relies on the driver keeping
-            // the matrices just written in the same frame, and only the first
-            // visibleThermalModelsCount entries hold current data.
+            // The colours go into the same buffer without discarding it, so the matrices just
+            // written stay. Only the first visibleThermalModelsCount entries hold current data.
             this.thermalSpiralsVertexBuffer.SetData<Vector4>(64, this.thermalColours, 0,
-                this.visibleThermalModelsCount, instanceVertexDeclaration.VertexStride, SetDataOptions.Discard);
+                this.visibleThermalModelsCount, instanceVertexDeclaration.VertexStride, SetDataOptions.NoOverwrite);
 
             // Render the vertex buffer
             foreach (ModelMesh mesh in this.thermalModel.Meshes)

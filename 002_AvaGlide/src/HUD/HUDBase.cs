@@ -43,7 +43,8 @@ namespace AvaGlide.HUD
             SmallNumber,
             TinyText,
             TitleTextOutline,
-            TitleText
+            TitleText,
+            TextShadow = TitleTextOutline
         }
 
         /// <summary>

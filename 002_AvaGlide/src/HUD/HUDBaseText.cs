@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using System.Reflection;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Content;
@@ -36,10 +35,9 @@ namespace AvaGlide.HUD
         protected StringBuilder textBuilder = new StringBuilder(80);   // The text to be rendered. Modifiable using a StringBuilder.
         private SpriteFont font;    // The font of the text
         /// <summary>
-        /// Holds the builder's internal string object read at construction. Draw and CalculateSize
-        /// use this field, so the builder is only ever edited in place.
+        /// The builder's current text, which Draw and CalculateSize use.
         /// </summary>
-        private string text;        // This just mirrors the text in textBuilder via reflection.
+        private string text { get { return textBuilder.ToString(); } }
         private Color color = Color.White;  // The color of the text.
         private float scale = 1.0f; // The scaling factor for the font. Origin is adjusted accordingly.
 
@@ -142,13 +140,6 @@ namespace AvaGlide.HUD
         protected HUDBaseText(string s)
             : base()
         {
-            // This text accessor is a hack.
-            //StringBuilder isn't supposed to have a 'string' representation.
-            text = (string)textBuilder.GetType().GetField("m_StringValue",
-                BindingFlags.NonPublic | BindingFlags.Instance).GetValue(textBuilder);
-
-            // The builder is edited rather than replaced, so the field read above stays the one in
-            // use.
             textBuilder.Remove(0, textBuilder.Length);
             textBuilder.Append(s);
 

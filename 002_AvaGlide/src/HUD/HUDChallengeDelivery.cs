@@ -59,9 +59,9 @@ namespace AvaGlide.HUD
             HAlign = HAlignment.Right;
             VAlign = VAlignment.Top;
             SetWidth(160);
-            // In the top-half split view the panel is set against the middle of the screen, 5 px
+            // In the left split view the panel is set against the middle of the screen, 5 px
             // left of centre, instead of the right safe edge.
-            if (viewLocation == ViewportLocation.TopHalf)
+            if (viewLocation == ViewportLocation.LeftHalf)
             {
                 SetPosition(
                     HUDManager.Instance.Graphics.Viewport.Width / 2 - 5,

@@ -381,10 +381,10 @@ namespace AvaGlide.HUD
                 case ViewportLocation.Single:
                     hudElements.Add(element);
                     break;
-                case ViewportLocation.TopHalf:
+                case ViewportLocation.LeftHalf:
                     hudSplitElements[0].Add(element);
                     break;
-                case ViewportLocation.BottomHalf:
+                case ViewportLocation.RightHalf:
                     hudSplitElements[1].Add(element);
                     break;
             }

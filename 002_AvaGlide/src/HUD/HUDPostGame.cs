@@ -5,6 +5,7 @@ using Fentato.Engine;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using PlayerController = Microsoft.Xna.Framework.PlayerIndex;
 
 namespace AvaGlide.HUD
 {

@@ -115,14 +115,14 @@ namespace AvaGlide.HUD
             Rectangle rect = new Rectangle(0, 0, screenWidth, screenHeight);
             // The zoom rect starts at the screen centre and is not clipped to the group's area.
             Rectangle zoomRect = new Rectangle(screenWidth / 2, screenHeight / 2, screenWidth, screenHeight);
-            if (viewLocation == ViewportLocation.BottomLeft)
+            if (viewLocation == ViewportLocation.TopLeft)
             {
                 rect = new Rectangle(0, 0, screenWidth / 2, screenHeight / 2);
                 // Both split-screen locations centre the zoom text at a quarter width, so it lands
                 // in the middle of the left half.
                 zoomRect = new Rectangle(screenWidth / 4, screenHeight / 2, screenWidth, screenHeight);    // parent rect ignored by zoomMessage - As zoom text is half size of screen, then start text at centre of parent rect (which is half screen size) == quarter width/half height of full screen size
             }
-            else if (viewLocation == ViewportLocation.TopLeft)
+            else if (viewLocation == ViewportLocation.BottomLeft)
             {
                 rect = new Rectangle(screenWidth / 2, 0, screenWidth / 2, screenHeight / 2);
                 zoomRect = new Rectangle(screenWidth / 4, screenHeight / 2, screenWidth, screenHeight);

@@ -21,8 +21,13 @@ namespace AvaGlide.HUD
 
         private static readonly string[] medalText = new string[] { "Bronze Medal", "Silver Medal", "Gold Medal", "Platinum Medal" };
 
+        public HUDTargetScores(Highscore playerScore, int player)
+            : this(playerScore, player, null)
+        {
+        }
+
         public HUDTargetScores(Highscore playerScore, int player, Highscore ghostScore)
-            : this(playerScore, player, ghostScore, ViewportLocation.TopLeft)
+            : this(playerScore, player, ghostScore, ViewportLocation.FullScreen)
         {
         }
 

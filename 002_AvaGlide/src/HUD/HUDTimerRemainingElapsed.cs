@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using Microsoft.Xna.Framework;
-using System.Reflection; // IMPORTANT FOR GETTING TEXT BUILDER VALUE
 using Fentato.Engine;
 
 namespace AvaGlide.HUD
@@ -21,7 +20,6 @@ namespace AvaGlide.HUD
         HUDGiantTextSmall millisecondsDigit;
         HUDPanelLine timeElapsed;
         
-        string secondsString;
 
         public HUDTimerRemainingElapsed()
             : this(ViewportLocation.FullScreen)
@@ -37,9 +35,6 @@ namespace AvaGlide.HUD
         {
             this.viewLocation = viewLocation;
 
-            // Get access to the underlying String of secondsBuilder, which is an internal variable of the StringBuilder class.
-            secondsString = (string)((object)secondsBuilder).GetType().GetField("m_StringValue", BindingFlags.NonPublic | BindingFlags.Instance).GetValue((object)secondsBuilder);
-                
             Initialize();
         }
 
@@ -153,12 +148,11 @@ namespace AvaGlide.HUD
             // minute the seconds appear without padding.
             if (seconds < 10 && minutes > 0)
             {
-                // The builder is refilled in place instead of allocating a new string, so
-                // secondsString shows the new text without garbage.
+                // The builder is refilled in place and its text handed to the digits.
                 secondsBuilder.Remove(0, secondsBuilder.Length);
                 secondsBuilder.Append(StringManager.Instance.IntStrings[seconds]);
                 secondsBuilder.Insert(0, "0");
-                HUDBase.StringToDigits(secondsDigits, secondsString, activeColor, activeAlpha);
+                HUDBase.StringToDigits(secondsDigits, secondsBuilder.ToString(), activeColor, activeAlpha);
             }
             else
             {

@@ -10,6 +10,15 @@ namespace AvaGlide.HUD
     /// </summary>
     public class HUDUpdateInfo
     {
+        /// <summary>
+        /// Indices into the target arrays: the next challenge item and a bonus item (a clock).
+        /// </summary>
+        public enum TargetIndicators
+        {
+            NEXT_CHALLENGE,
+            BONUS1
+        }
+
         // in-game stats
         public float timeElapsed;
         public float timeRemaining;

@@ -58,6 +58,12 @@ namespace AvaGlide
 
         bool useHDR = true;                                     // Use high-dynamic range rendering?
 
+        /// <summary>
+        /// Whether the device is first asked for with multisampling. Cleared where the display offers
+        /// no multisampled device (such as Xvfb), so the game can be run again without it.
+        /// </summary>
+        public static bool MultiSampling = true;
+
         /** Game Constructor **/
         public AvaGlide()
         {
@@ -76,7 +82,7 @@ namespace AvaGlide
             // Create Graphics devices and manager objects.
             graphics = new GraphicsDeviceManager(this)
             {
-                PreferMultiSampling = true,
+                PreferMultiSampling = MultiSampling,
                 PreferredBackBufferWidth = 1280,
                 PreferredBackBufferHeight = 720,
                 IsFullScreen = false,

@@ -1,5 +1,6 @@
 using System;
 using Fentato.Engine;
+using Microsoft.Xna.Framework.Graphics;
 
 namespace AvaGlide
 {
@@ -37,6 +38,14 @@ namespace AvaGlide
                 }
                 catch (Exception e)
                 {
+                    // A display with no multisampled device gets the game again without multisampling.
+                    if (e is NoSuitableGraphicsDeviceException && AvaGlide.MultiSampling)
+                    {
+                        AvaGlide.MultiSampling = false;
+                        Main();
+                        return;
+                    }
+
                     // Any exception escaping the game loop is shown by a separate game instance,
                     // after the failed one has been disposed by its using block.
                     using (ExceptionGame game = new ExceptionGame(e))

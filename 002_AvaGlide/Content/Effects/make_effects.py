@@ -13,7 +13,7 @@ import math, os, struct, zlib
 CONTENT = os.path.dirname(os.path.dirname(os.path.abspath(__file__)))
 WORLDS = ['Red Rock Ravine', 'Whistling Ridge', 'Frostbite Spire']
 WEATHERS = ['Day', 'Sunset', 'Night']
-WATER_HALF_SIZE = 150  # sphere radius 212 x 75 = world size 15910: turn back at 5091, 2546 high
+WATER_HALF_SIZE = 100  # sphere radius 141 x 75 = world size 10607: turn back at 3394, 1697 high
 
 
 def I(*v): return struct.pack('<%di' % len(v), *v)

@@ -1,4 +1,6 @@
 using System;
+using System.Collections;
+using System.Reflection;
 using System.Text;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
@@ -29,6 +31,10 @@ namespace AvaGlide
         public ExceptionGame(Exception exception)
         {
             this.exception = exception;
+
+            // DesktopGL leaves the failed game's GL context queued for deletion by the next game
+            // loop, after SDL has shut down, where deleting it crashes; it is dropped instead.
+            ((IList)typeof(GraphicsDevice).GetField("_disposeContexts", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null)).Clear();
 
             graphics = new GraphicsDeviceManager(this);
             graphics.PreferredBackBufferWidth = 1280;

@@ -84,7 +84,7 @@ namespace AvaGlide.Tests
         const string Event = "NRRR";
         readonly Game game;
 
-        public HighscoreComponentTests(GameFixture fixture)
+        public HighscoreComponentTests(GameDriver fixture)
         {
             game = fixture.Game;
             GamerManager.CreateInstance(PlayerIndex.One);

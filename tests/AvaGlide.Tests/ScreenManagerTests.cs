@@ -32,7 +32,7 @@ namespace AvaGlide.Tests
 
         readonly ScreenManager screenManager;
 
-        public ScreenManagerTests(GameFixture fixture)
+        public ScreenManagerTests(GameDriver fixture)
         {
             screenManager = new ScreenManager(fixture.Game);
         }

@@ -124,11 +124,13 @@ namespace Fentato.Engine {
         }
 
         /// <summary>
-        /// Ears sit 3 units either side along the transform's left/right axis. transform changes
-        /// only in Update, so this reflects the last update's orientation.
+        /// Ears sit 3 units either side along the transform's left/right axis, a tenth of a unit
+        /// ahead of it: MonoGame's Cue.Apply3D throws when rounding pans a sound exactly on that
+        /// axis past full left or right. transform changes only in Update, so this reflects the
+        /// last update's orientation.
         /// </summary>
         public Vector3 GetLeftEarPosition() {
-            return position + (transform.Left * 3f); // we need to offset the left and right position for the ears
+            return position + (transform.Left * 3f) + (transform.Forward * 0.1f); // we need to offset the left and right position for the ears
         }
 
         public GetSoundPositionCallback GetLeftEarSoundPositionCallback {
@@ -136,7 +138,7 @@ namespace Fentato.Engine {
         }
 
         public Vector3 GetRightEarPosition() {
-            return position + (transform.Right * 3f); // we need to offset the left and right position for the ears
+            return position + (transform.Right * 3f) + (transform.Forward * 0.1f); // we need to offset the left and right position for the ears
         }
 
         public GetSoundPositionCallback GetRightEarSoundPositionCallback {

@@ -177,6 +177,9 @@ namespace Fentato.Engine
                 List<JVector> cubeVertices = new List<JVector>();
                 List<TriangleVertexIndices> cubeIndices = new List<TriangleVertexIndices>();
                 ExtractVertexAndIndexLists(cubeVertices, cubeIndices, terrainSceneObject);
+                // The render mesh is in world units; bodies, rays and altitudes are at posScale.
+                for (int i = 0; i < cubeVertices.Count; i++)
+                    cubeVertices[i] *= propPositionScale;
                 octree = new Octree(cubeVertices, cubeIndices);
 
                 // The 'terrain' octree is going to be static and should make sure nothing is able to push it around

@@ -272,7 +272,7 @@ namespace Fentato.Engine {
                 // test from the bottom of the camera's collision sphere
                 desiredPosition.Y -= COLLISION_RADIUS;
 
-                if (CollisionManager.Instance.GetVerticalDistanceToTerrain(desiredPosition) < 9990f) {
+                if (CollisionManager.Instance.GetVerticalDistanceToTerrain(desiredPosition * collisionScale) < 9990f) {
                     // store values now that we are clear
                     position = desiredPosition;
                     position.Y += COLLISION_RADIUS;

@@ -323,7 +323,7 @@ namespace AvaGlide.Gameplay
 				WorldManager.Instance.ShortWorldNameList[worldName];
 
 			// The medal cue plays once per game, for the better of the two players.
-			int bestMedal = 0;
+			int bestMedal = -1;
 			for (int i=0; i<2; i++)
 			{
 				HUD.HUDUpdateInfo info = this.updateInfos[i];
@@ -367,7 +367,7 @@ namespace AvaGlide.Gameplay
 			string key = ChallengeManager.Instance.ShortChallengeNameList[challengeName] +
 				WorldManager.Instance.ShortWorldNameList[worldName];
 
-			int bestMedal = 0;
+			int bestMedal = -1;
 			for (int i = 0; i < 2; i++)
 			{
 				HUD.HUDUpdateInfo info = updateInfos[i];

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Xml.Serialization;
 
 using Fentato.Engine;
 using Microsoft.Xna.Framework;
@@ -99,6 +101,14 @@ namespace AvaGlide.Tests
                 new string[] { Event, "DEWR" }, medals, defaults, 0, long.MaxValue - 1);
         }
 
+        GhostHighscoreComponent CreateGhostComponent()
+        {
+            Dictionary<string, List<int>> medals = new Dictionary<string, List<int>>();
+            medals[Event] = new List<int> { 100, 200, 300, 400 };
+            return new GhostHighscoreComponent(game, NetworkSessionType.PlayerMatch, new NetworkSessionProperties(),
+                new string[] { Event }, medals, null, null, 0, long.MaxValue - 1);
+        }
+
         static Highscore Default(string gamer, long score)
         {
             return new Highscore() { Rank = -1, Gamer = gamer, Score = score, EventName = Event, IsLocal = false, IsGlobal = true };
@@ -176,7 +186,7 @@ namespace AvaGlide.Tests
         }
 
         [Fact]
-        public void ScoresAreSavedAndLoadedAtTheNextStart()
+        public void SettingsScoresAndGhostsAreSavedAndLoadedAtTheNextStart()
         {
             string saveFolder = Path.Combine(Path.GetTempPath(), "avaglide-scores-" + Guid.NewGuid().ToString("N"));
             Environment.SetEnvironmentVariable("AVAGLIDE_SAVE_DIR", saveFolder);
@@ -189,17 +199,34 @@ namespace AvaGlide.Tests
                 ((IUpdateable)components[0]).Update(new GameTime());
                 Assert.True(StorageManager.Instance.HasValidStorageDevice);
 
-                HighscoreComponent first = CreateComponent(null);
-                first.SetNewScore(0, 1234, Event);
+                StorageManager.Instance.Settings.musicVolume = Volume.LOW;
+                StorageManager.Instance.SaveSettings();
+                byte[] ghost = { 1, 2, 3, 5, 8, 13 };
+                GhostHighscoreComponent first = CreateGhostComponent();
+                first.SetNewScore(0, 1234, Event, ghost);
                 first.GameExiting();
 
-                HighscoreComponent next = CreateComponent(null);
+                // The storage device's files hold the settings, the score and its ghost...
+                string container = Path.Combine(saveFolder, "AvaGlide2 Storage");
+                using (FileStream file = File.OpenRead(Path.Combine(container, "settings.xml")))
+                    Assert.Equal(Volume.LOW, ((SavedSettings)new XmlSerializer(typeof(SavedSettings)).Deserialize(file)).musicVolume);
+                Highscore line = new Highscore();
+                Assert.True(line.Decode(File.ReadLines(Path.Combine(container, "local_scores.dat")).Single()));
+                Assert.Equal("Player 1", line.Gamer);
+                Assert.Equal(1234, line.Score);
+                Ghost saved = new Ghost(File.OpenRead(Path.Combine(container, "local_ghosts.dat")));
+                Assert.Equal(1234, saved.Score);
+                Assert.Equal(ghost, saved.CompressedGhost);
+
+                // ...which the next start reads.
+                GhostHighscoreComponent next = CreateGhostComponent();
                 next.GameExiting();
 
                 Highscore local = Assert.Single(next.GetLocalHighscores(Event));
                 Assert.Equal("Player 1", local.Gamer);
                 Assert.Equal(1234, local.Score);
                 Assert.Equal(1234, Assert.Single(next.GetGlobalHighscores(Event)).Score);
+                Assert.Equal(ghost, next.GetLocalGhost(Event, "Player 1"));
             }
             finally
             {

@@ -152,14 +152,7 @@ namespace AvaGlide.Tests
         /// </summary>
         bool Fly(int maxFrames, Func<bool> until = null)
         {
-            for (int i = 0; i < maxFrames; i++)
-            {
-                if (until != null && until())
-                    return true;
-                game.Game.SuppressDraw();
-                game.Frame();
-            }
-            return until == null || until();
+            return RuleRun.PlayUntil(game, until ?? (() => false), maxFrames) || until == null;
         }
 
         /// <summary>

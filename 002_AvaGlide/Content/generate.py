@@ -6,6 +6,8 @@
   model files with BasicEffect materials. mgcb's model importers all go through Assimp, whose
   bundled native library needs glibc 2.38 and does not load on Debian 12, so the models are
   written here directly.
+- Models/<World>/Props/Rock_Collision.xnb: the rocks' collision (Model.Tag, a List<CollisionMesh> of
+  001_CollisionMeshTypes), read by MonoGame's list and reflective readers.
 - Textures/HUD/SpriteSheet.xnb, textures/HUD/CompassSpriteSheet.xnb, Animations/*.xnb and the
   SunBurn Lights/Environment per world and weather: data for the readers of the stand-ins in
   stubs/ (SpriteSheetRuntime, CustomAvatarAnimation through MonoGame's reflective reader, SunBurn).
@@ -233,9 +235,10 @@ def sphere_of(m):
     return c + [max(math.dist(c, p) for p, _, _ in m.v)]
 
 
-def model(meshes, bones=None):
+def model(meshes, bones=None, tag=None):
     """meshes: [(name, bone index, Mesh or None (= the shared first mesh), rgb)]; bones: [(name, matrix)]
-    under a root bone 0. Without bones, each mesh gets its own identity bone."""
+    under a root bone 0. Without bones, each mesh gets its own identity bone. tag: (its readers, listed
+    after the model's own, and the Model.Tag written with them)."""
     if bones is None:
         bones = [(name, scale(1)) for name, _, _, _ in meshes]
         meshes = [(name, k + 1, m, rgb) for k, (name, _, m, rgb) in enumerate(meshes)]
@@ -259,13 +262,31 @@ def model(meshes, bones=None):
         out += v7(2) + sstr(name) + ref(bone) + floats(*sphere_of(m)) + v7(0) + struct.pack("<i", 1)
         out += struct.pack("<4i", 0, len(m.v), 0, len(m.i) // 3) + v7(0)
         out += v7(res + 1) + v7(res + 2) + v7(res + 3)
-    out += ref(0) + v7(0)
+    out += ref(0) + (tag[1] if tag else v7(0))
     body = v7(len(shared)) + v7(1) + out + b"".join(shared)
-    return xnb(["Microsoft.Xna.Framework.Content." + r for r in READERS], body)
+    return xnb(["Microsoft.Xna.Framework.Content." + r for r in READERS + (tag[0] if tag else [])], body)
 
 
 def single(m, rgb, name="Mesh"):
     return model([(name, 0, m, rgb)])
+
+
+# ---- prop collision: Model.Tag as List<CollisionMesh> (001_CollisionMeshTypes) for MonoGame's list and reflective readers
+COLLISION_SCALE = 0.2  # AvaGlide.COLLISION_SCALE: the engine scales the points by the instance's scale only
+COLLISION_READERS = ["ListReader`1[[CollisionMeshTypes.CollisionMesh, CollisionMeshTypes]]",
+                     "ReflectiveReader`1[[CollisionMeshTypes.CollisionMesh, CollisionMeshTypes]]",
+                     "ReflectiveReader`1[[CollisionMeshTypes.ConvexHullCollision, CollisionMeshTypes]]",
+                     "ReflectiveReader`1[[CollisionMeshTypes.TriangleListCollision, CollisionMeshTypes]]",
+                     "ListReader`1[[Microsoft.Xna.Framework.Vector3, MonoGame.Framework]]", "Vector3Reader",
+                     "ListReader`1[[System.Int32, System.Private.CoreLib]]", "Int32Reader"]
+
+
+def collision(m):
+    """The mesh's hull (ConvexHullCollision) and its faces (TriangleListCollision), in collision units."""
+    ref = lambda k: v7(len(READERS) + k + 1)  # COLLISION_READERS[k], after the model's own readers
+    points = ref(4) + struct.pack("<i", len(m.v)) + b"".join(floats(*(c * COLLISION_SCALE for c in p)) for p, _, _ in m.v)
+    return COLLISION_READERS, (ref(0) + struct.pack("<i", 2) + ref(2) + points + ref(3) + points
+                               + ref(6) + struct.pack("<i", len(m.i)) + struct.pack("<%di" % len(m.i), *m.i))
 
 
 # ---- level data: locator models
@@ -465,6 +486,7 @@ def main():
               single(land, [(0.7, 0.4, 0.3), (0.4, 0.6, 0.3), (0.85, 0.9, 0.95)][w], "Terrain"))
         write("Models/%s/Terrain/Props.xnb" % world, locators(PROPS))
         write("Models/%s/Props/Rock.xnb" % world, single(rock, (0.5, 0.45, 0.4), "Rock"))
+        write("Models/%s/Props/Rock_Collision.xnb" % world, model([("Rock", 0, rock, (0.5, 0.45, 0.4))], tag=collision(rock)))
         for event, locs in EVENTS.items():
             write("Models/%s/GameItems/%s.xnb" % (world, event), locators(locs + COMMON))
         for weather, rgb in zip(WEATHERS, [(0.5, 0.7, 1.0), (1.0, 0.6, 0.4), (0.1, 0.1, 0.25)]):

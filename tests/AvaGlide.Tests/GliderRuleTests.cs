@@ -1,6 +1,9 @@
 using System;
+using System.Collections.Generic;
 
 using Fentato.Engine;
+using Jitter.Collision.Shapes;
+using Jitter.Dynamics;
 using Microsoft.Xna.Framework;
 using Xunit;
 
@@ -9,8 +12,8 @@ using AvaGlide.Gameplay;
 namespace AvaGlide.Tests
 {
     /// <summary>
-    /// Crashes (Glider): by the damage of hitting the ground, and by touching the water, each of
-    /// which fails a solo run.
+    /// Crashes (Glider): by the damage of hitting the ground or a rock, and by touching the water,
+    /// each of which fails a solo run.
     /// </summary>
     [Collection(GameCollection.Name)]
     public class GliderRuleTests
@@ -46,6 +49,53 @@ namespace AvaGlide.Tests
             Assert.InRange(glider.Position.Y, ground - 20, ground + 20);
             RuleRun.Play(game, 1);
             Assert.Equal(ChallengeState.Failed, run.Challenge.CurrentState);
+        }
+
+        /// <summary>
+        /// World.LoadCollisionContent hands each rock's Rock_Collision tag to CreateTerrainCollision,
+        /// which stands every rock instance as a hull and a triangle mesh, both static terrain.
+        /// </summary>
+        [Fact]
+        public void FlyingIntoARockHitsItsBodies()
+        {
+            Glider glider = run.Glider;
+            Jitter.World world = GameDriver.Field<Jitter.World>(CollisionManager.Instance, "world");
+            RigidBody terrain = GameDriver.Field<RigidBody>(CollisionManager.Instance, "terrain");
+            List<RigidBody> hulls = new List<RigidBody>(), meshes = new List<RigidBody>();
+            foreach (RigidBody body in GameDriver.Field<List<RigidBody>>(world, "rigidBodies"))
+            {
+                if (body != terrain && body.IsStatic && (int)body.Tag == CollisionTag.Terrain)
+                    (GameDriver.Field<Shape>(body, "shape") is ConvexHullShape ? hulls : meshes).Add(body);
+            }
+            Assert.Equal(6, hulls.Count);
+            Assert.Equal(6, meshes.Count);
+
+            // The first rock (Rock01, drawn 64 x 40 x 48, its top 36 above its origin), flown into
+            // from the west below its top; a ray down finds its top.
+            Vector3 rock = Conversion.ToXNAVector(hulls[0].Position) * AvaGlide.INV_COLLISION_SCALE;
+            Assert.InRange(GroundBelow(rock.X, rock.Z), rock.Y + 30, rock.Y + 40);
+            RuleRun.Aim(glider, rock + new Vector3(0, 16, 0), Vector3.Right, 60, 60);
+            float health = GameDriver.Field<float>(glider, "health");
+            List<RigidBody> hit = new List<RigidBody>();
+            Jitter.Collision.CollisionDetectedHandler handler = (body1, body2, point1, point2, normal, penetration) =>
+            {
+                if (body1 == glider.Body || body2 == glider.Body)
+                    hit.Add(body1 == glider.Body ? body2 : body1);
+            };
+            CollisionManager.Instance.Collision.CollisionDetected += handler;
+            try
+            {
+                Assert.True(RuleRun.PlayUntil(game, () => hit.Count > 0, GameDriver.Seconds(3)));
+                RuleRun.Play(game, 3);
+            }
+            finally
+            {
+                CollisionManager.Instance.Collision.CollisionDetected -= handler;
+            }
+
+            Assert.True(hit.TrueForAll(body => hulls.Contains(body) || meshes.Contains(body)), "Only the rock was hit");
+            Assert.True(GameDriver.Field<float>(glider, "health") < health || glider.Crashed);
+            Assert.True(glider.Position.X < rock.X - 20, "Stopped at the rock's face");
         }
 
         [Fact]

@@ -63,5 +63,26 @@ namespace AvaGlide.Tests
                 trail.Update(1f / 30);
             Assert.Equal(0, trail.NumberOfActiveParticles);
         }
+
+        /// <summary>
+        /// The glider's thermal particles stream only inside a thermal. Once it leaves, each
+        /// particle's life is cut to a tenth of a second more, so all are gone soon after.
+        /// </summary>
+        [Fact]
+        public void ThermalParticlesDieOutSoonAfterLeavingTheThermal()
+        {
+            GliderThermalParticleSystem thermal = new GliderThermalParticleSystem(null);
+            thermal.AutoInitialize(RenderManager.Instance.Graphics.GraphicsDevice, game.Game.Content, RenderManager.Instance.ParticlesSpriteBatch);
+            thermal.Emitter.PositionData.Position = new Vector3(10, 700, -30);
+            thermal.InThermal = true;
+            for (int i = 0; i < 15; i++)
+                thermal.Update(1f / 30);
+            Assert.NotEqual(0, thermal.NumberOfActiveParticles);
+
+            thermal.InThermal = false;
+            for (int i = 0; i < 9; i++)
+                thermal.Update(1f / 30);
+            Assert.Equal(0, thermal.NumberOfActiveParticles);
+        }
     }
 }

@@ -345,9 +345,9 @@ namespace DPSF.ParticleSystems
 
         public void FadeOutWhenNotInThermal(GliderThermalParticle cParticle, float fElapsedTimeInSeconds)
         {
-            // Outside a thermal, each particle's lifetime is cut to 0.1 s beyond its current age.
+            // Outside a thermal, each particle's lifetime is cut to at most 0.1 s beyond its current age.
             // This also raises NormalizedElapsedTime for the size and fade updates.
-            if (!inThermal)
+            if (!inThermal && cParticle.Lifetime > cParticle.ElapsedTime + 0.1f)
                 cParticle.Lifetime = cParticle.ElapsedTime + 0.1f;
         }
 

@@ -388,7 +388,7 @@ namespace AvaGlide
             for (int i = 0; i < eventMenuEntry.Length; ++i)
             {
                 // Free Flight saves no highscores, so its eventScores slot is never filled.
-                if (fullEventList[i] != "Free Flight")
+                if (fullEventList[i] != "Free Flight" && levelName != null)
                 {
                     // A leaderboard name is the short event name followed by the short world name.
                     // This needs a non-null levelName.
@@ -456,7 +456,7 @@ namespace AvaGlide
                         color, 0, new Vector2(eventTextures[eventIDs[i]].Width / 2f, eventTextures[eventIDs[i]].Height / 2f),
                         scale, 0, 0);
 
-                    if (fullEventList[eventIDs[i]] != "Free Flight")
+                    if (fullEventList[eventIDs[i]] != "Free Flight" && levelName != null)
                     {
                         if (!GamerManager.Instance.SplitScreen || GamerManager.Instance.Cooperative)
                         {

@@ -262,6 +262,12 @@ namespace AvaGlide.Gameplay
 					challengeScores[i] += challengeScoreBanks[i];
 					challengeScoreBanks[i] = 0;
 				}
+
+				// Bounds checking to make sure score doesn't fall below zero.
+				if (challengeScores[i] < 0)
+				{
+					challengeScores[i] = 0;
+				}
 			}
 
 			base.OnExitInProgress();

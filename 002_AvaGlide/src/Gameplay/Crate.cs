@@ -192,8 +192,8 @@ namespace AvaGlide.Gameplay
 
         public void LoadCollisionContent(RigidBody gliderBody)
         {
-            // The size is multiplied by COLLISION_SCALE twice.
-            body = CollisionManager.Instance.CreateCubeRigidBody(CRATE_SIZE * AvaGlide.COLLISION_SCALE * AvaGlide.COLLISION_SCALE);
+            // The size is multiplied by COLLISION_SCALE once.
+            body = CollisionManager.Instance.CreateCubeRigidBody(CRATE_SIZE * AvaGlide.COLLISION_SCALE);
             body.AllowDeactivation = true;
             body.IsActive = false;
             body.IsStatic = false;

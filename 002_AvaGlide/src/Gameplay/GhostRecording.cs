@@ -99,7 +99,7 @@ namespace AvaGlide.Gameplay
 
 						float fractMult = (float)Math.Pow(2, fractionalBits);
 
-						do
+						while((byteIndex + (bitsPerCompressedComponent / 8)) < bufferLen)
 						{
 							Vector3 position = Vector3.Zero;
 
@@ -117,7 +117,6 @@ namespace AvaGlide.Gameplay
 							lastPosition += position;
 							positions.Add(lastPosition);
 						}
-						while((byteIndex + (bitsPerCompressedComponent / 8)) < bufferLen);
 					}
 
 
@@ -149,7 +148,7 @@ namespace AvaGlide.Gameplay
 
 						float fractMult = (float)Math.Pow(2, fractionalBits);
 
-						do
+						while((byteIndex + (bitsPerCompressedComponent / 8)) < bufferLen)
 						{
 							// Zero start so only the decoded deltas are added below.
 							Quaternion quaternion = new Quaternion(Vector3.Zero, 0.0f);
@@ -170,7 +169,6 @@ namespace AvaGlide.Gameplay
 							lastRotation += quaternion;
 							rotations.Add(lastRotation);
 						}
-						while((byteIndex + (bitsPerCompressedComponent / 8)) < bufferLen);
 					}
 				}
 			}

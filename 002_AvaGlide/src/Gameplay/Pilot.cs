@@ -20,6 +20,7 @@ namespace AvaGlide.Gameplay
         private SynapseGaming.LightingSystem.Rendering.Avatar avatar;
         private AvatarDescription avatarDesc;
         private AvatarRenderer avatarRenderer;
+        private readonly object avatarLock = new object();
 
         /// <summary>
         /// The order here fixes blendWeightings: 0 is left_turn, 1 right_turn, 2 dive, 3 climb.
@@ -171,9 +172,18 @@ namespace AvaGlide.Gameplay
 
         private void GetGamerAvatarCallback(IAsyncResult getGamerAvaterResult)
         {
+            lock (avatarLock)
+            {
             if (getGamerAvaterResult != null && getGamerAvaterResult.IsCompleted)
             {
-                avatarDesc = AvatarDescription.EndGetFromGamer(getGamerAvaterResult);
+                try
+                {
+                    avatarDesc = AvatarDescription.EndGetFromGamer(getGamerAvaterResult);
+                }
+                catch (Exception)
+                {
+                    avatarDesc = null;
+                }
             }
 
             // A missing or invalid description falls back to a random avatar, so FinishSetAvatar
@@ -184,6 +194,7 @@ namespace AvaGlide.Gameplay
             }
 
             FinishSetAvatar();
+            }
         }
 
         private void FinishSetAvatar()
@@ -278,6 +289,9 @@ namespace AvaGlide.Gameplay
         {
             // Counted down even when the avatar is not ready, so the gasp cooldown keeps running.
             stalledSoundTime -= (float)gameTime.ElapsedGameTime.TotalSeconds;
+
+            lock (avatarLock)
+            {
 
             // synapseAvatar is set by Submit. Until the avatar is found in the render manager,
             // nothing is animated.
@@ -384,6 +398,7 @@ namespace AvaGlide.Gameplay
 
             // Animate expression
             synapseAvatar.Expression = emotion.Expression;
+            }
         }
 
         /// <summary>

@@ -77,9 +77,9 @@ namespace AvaGlide.Gameplay
                     {
                         int index = mesh.Name.IndexOf("Ring");
                         string indexString = mesh.Name.Substring(index + 4);
-                        if ((indexString[0] == '.') || (indexString[0] == '_'))
+                        if (indexString.Length > 0 && ((indexString[0] == '.') || (indexString[0] == '_')))
                             indexString = indexString.Substring(1);
-                        ringIndex = int.Parse(indexString);
+                        ringIndex = indexString.Length > 0 ? int.Parse(indexString) : 0;
                     }
                     if (ringIndex > lastCheckpointOriginalIndex)
                     {

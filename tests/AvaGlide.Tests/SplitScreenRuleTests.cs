@@ -220,6 +220,9 @@ namespace AvaGlide.Tests
             // The thousand saved for the checkpoint drains at 100 a second until the second pass.
             Assert.InRange(SharedScore, 800, 1000);
             Assert.Equal(10f, TimeAdded, 3);
+            // Once paid, the saving is spent and is not drained or shown again.
+            RuleRun.Play(game, GameDriver.Seconds(1));
+            Assert.Equal(0f, GameDriver.Field<float[]>(run.Challenge, "scoreSavings")[0]);
         }
 
         [Fact]

@@ -350,6 +350,7 @@ namespace AvaGlide.Gameplay
                         }
                         
                         hudScoreSaved.Remove(rrc.currentCheckpoint);
+                        scoreSavings[rrc.currentCheckpoint] = 0;
 
                         if (rrc.previousCheckpoint >= 0)
                         {
@@ -475,8 +476,8 @@ namespace AvaGlide.Gameplay
             for (int i = 0; i < scoreSavings.Length; i++)
             {
 
-                // Savings below the floor, such as 0 or a banked near-miss 100, are never drained.
-                if (scoreSavings[i] >= MINIMUM_SCORE_PER_RING)
+                // Savings at or below the floor, such as 0 or a banked near-miss 100, are never drained.
+                if (scoreSavings[i] > MINIMUM_SCORE_PER_RING)
                 {
                     scoreSavings[i] -= dtScore;
 

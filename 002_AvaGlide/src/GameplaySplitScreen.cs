@@ -899,7 +899,8 @@ namespace AvaGlide
                     else
                         cameraIndex = CameraIndices.Chase2;
                 }
-                CameraManager.Instance.CurrentCameras[(int)cameraIndex] = selectedCameras[player];
+                if (CameraManager.Instance.CurrentCameras[(int)cameraIndex] != zoomDelegate)
+                    CameraManager.Instance.CurrentCameras[(int)cameraIndex] = selectedCameras[player];
                 if (rightTriggers[player] > 0.0001f && focusCallback != null)
                 {
                     zoomDelegate.SetFocusPositionCallback(focusCallback, activeCamera.Forward, activeCamera.Up);

@@ -182,6 +182,27 @@ namespace AvaGlide.Tests
             Assert.Equal(ChallengeState.Failed, SplitRuns.PlayerState(run, 1));
             Assert.Equal(ChallengeState.Completed, run.Challenge.CurrentState);
         }
+
+        /// <summary>
+        /// Holding the right trigger zooms a player's view onto their falling crate; letting go
+        /// zooms back out before that player's chase camera returns.
+        /// </summary>
+        [Fact]
+        public void TriggerZoomsOntoTheCrateAndLettingGoZoomsBackOut()
+        {
+            RuleRun.Aim(run.Gliders[0], new Vector3(0, 900, 0), Vector3.Backward, 36, 60);
+            RuleRun.Play(game, 3);
+            game.PressButton(Buttons.A);
+            BaseCamera chase = CameraManager.Instance.CurrentCameras[0];
+            game.HoldTriggers(0, 1);
+            RuleRun.Play(game, 5);
+            Assert.IsType<ZoomCamera>(CameraManager.Instance.CurrentCameras[0]);
+
+            game.HoldTriggers(0, 0);
+            RuleRun.Play(game, 1);
+            Assert.IsType<ZoomCamera>(CameraManager.Instance.CurrentCameras[0]);
+            Assert.True(RuleRun.PlayUntil(game, () => CameraManager.Instance.CurrentCameras[0] == chase, GameDriver.Seconds(3)));
+        }
     }
 
     /// <summary>

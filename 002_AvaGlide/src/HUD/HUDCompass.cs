@@ -269,6 +269,7 @@ namespace AvaGlide.HUD
                     // Update target distances
                     int intIndex = (int)MathHelper.Clamp(updateInfo.nearestTargetDistance[i], 0, (float)(StringManager.Instance.IntStrings.Length - 1));
                     compassDistances[i].Text = StringManager.Instance.IntStrings[intIndex];
+                    compassDistances[i].Visible = true;
 
                     if (updateInfo.showNearestTargetInsideCompass[i])
                     {
@@ -310,8 +311,7 @@ namespace AvaGlide.HUD
                     // No target - hide indicators
                     compassArrows[i].Visible    = false;
                     compassBoxes[i].Visible     = false;
-                    // The distance text is hidden here, but nothing in this file sets it visible
-                    // again.
+                    // The distance text is hidden here and shown again once the target returns.
                     compassDistances[i].Visible = false;
                 }
             }

@@ -27,7 +27,8 @@ namespace AvaGlide.HUD
         public override void Draw(GameTime gameTime)
         {
             // The outline alpha is squared so it fades out faster than the text.
-            DrawOutline(1.0f * Scale, Color.Black * Alpha * Alpha, drawDepths[8]);
+            if (Visible)
+                DrawOutline(1.0f * Scale, Color.Black * Alpha * Alpha, drawDepths[8]);
             base.Draw(gameTime);
         }
     }

@@ -129,7 +129,7 @@ namespace AvaGlide.HUD
                 // Drops the last character until the title fits. CalculateSize refreshes Rect on
                 // each pass. The "..." is appended after the loop, so the final width can pass the
                 // limit by its width.
-                while (title.Rect.Width > maxTitleWidth)
+                while (title.Rect.Width > maxTitleWidth && title.Text.Length > 0)
                 {
                     title.TextBuilder.Remove(title.Text.Length - 1, 1);
                     title.CalculateSize();

@@ -255,8 +255,8 @@ namespace Fentato.Engine
         {                 
             float elapsed = (float) gameTime.ElapsedGameTime.TotalSeconds;
 
-            // Emotions in this group glance around and do not count down emotionTimer; the rest
-            // count it down and revert to the default.
+            // Emotions in this group glance around; any emotion other than the default counts
+            // down emotionTimer and reverts to the default.
             if (currentEmotion == Emotion.First || currentEmotion == Emotion.Happy || currentEmotion == Emotion.Excited || currentEmotion == Emotion.Frightened)
             {
                 // Glances pause during a blink so they neither overwrite nor restore the closed
@@ -298,7 +298,7 @@ namespace Fentato.Engine
                     }
                 }
             }
-            else
+            if (currentEmotion != defaultEmotion)
             {
                 emotionTimer -= elapsed;
 

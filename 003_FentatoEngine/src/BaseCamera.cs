@@ -323,8 +323,8 @@ namespace Fentato.Engine {
                 visible = false;
                 // visible is already false here. The flipped coordinates serve only to point the
                 // angle toward the object.
-                screenPosition.X = -screenPosition.X;
-                screenPosition.Y = -screenPosition.Y;
+                screenPosition.X = (2f * centre.X) - screenPosition.X;
+                screenPosition.Y = (2f * centre.Y) - screenPosition.Y;
             }
 
             // The angle is measured from straight up on screen. A point above centre gives 0 and

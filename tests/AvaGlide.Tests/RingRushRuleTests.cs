@@ -65,6 +65,24 @@ namespace AvaGlide.Tests
             Assert.Equal(ChallengeState.InProgress, run.Challenge.CurrentState);
         }
 
+        /// <summary>
+        /// The compass arrow points at the next checkpoint also when it lies behind the glider:
+        /// behind and to the right is between a quarter and a half turn right of straight up.
+        /// </summary>
+        [Fact]
+        public void CompassPointsToACheckpointBehindTheGlider()
+        {
+            Ring ring = Checkpoint(0);
+            Vector3 heading = ring.Plane.Normal;
+            Vector3 right = Vector3.Normalize(Vector3.Cross(heading, Vector3.Up));
+            RuleRun.Aim(run.Glider, ring.Position + heading * 200 - right * 100, heading, 0, 30);
+            RuleRun.Play(game, GameDriver.Seconds(2));
+
+            HUDUpdateInfo info = GameDriver.Field<HUDUpdateInfo>(run.Screen, "hudUpdateInfo");
+            Assert.True(info.targetAvailable[0]);
+            Assert.InRange(info.nearestTargetAngle[0], MathHelper.PiOver2, MathHelper.Pi);
+        }
+
         [Fact]
         public void NearMissMovesTheCourseOnWithoutPointsOrTime()
         {

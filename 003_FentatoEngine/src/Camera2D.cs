@@ -97,11 +97,11 @@ namespace Fentato.Engine
         {
             get
             {
-                Vector3 screenPos = new Vector3(worldSpaceScreen.X, worldSpaceScreen.Y, 0);
+                Vector3 screenPos = new Vector3(worldSpaceScreen.Centre.X, worldSpaceScreen.Centre.Y, 0);
 
-                // This moves the rectangle's top-left corner to the origin, then shifts it by half
-                // the view, where viewWidth / aspectRatio is the view height.
-                return Matrix.CreateTranslation(-screenPos) * Matrix.CreateTranslation(new Vector3(viewWidth * 0.5f, (viewWidth / aspectRatio) * 0.5f, 0));
+                // This moves the rectangle's centre to the origin, then shifts it by half the
+                // rectangle's scaled size, so the top-left corner ends up at the origin.
+                return Matrix.CreateTranslation(-screenPos) * Matrix.CreateTranslation(new Vector3(worldSpaceScreen.Width * 0.5f, worldSpaceScreen.Height * 0.5f, 0));
             }
         }
 

@@ -315,8 +315,8 @@ namespace Fentato.Engine
 
                             int positionIndexX = (int)Math.Round(finalPositionX / heightMap.xScale);
                             // This is the terrain cell where the prop's first column and row land.
-                            // The loop below writes from this cell without checking the grid
-                            // edges.
+                            // The loop below writes from this cell, skipping cells outside the
+                            // grid.
                             int positionIndexZ = (int)Math.Round(finalPositionZ / heightMap.zScale);
 
                             int pz, px;
@@ -324,6 +324,7 @@ namespace Fentato.Engine
                             {
                                 for (px = 0, x = positionIndexX; px < finalWidth; ++px, ++x)
                                 {
+                                    if (z < 0 || z >= heightMap.zLength || x < 0 || x >= heightMap.xLength) continue;
                                     // Apply changes, taking the highest value of the terrain vs. prop height map in cases where they intersect.
                                     heightMap.heights[z * heightMap.xLength + x] = Math.Max(heightMap.heights[z * heightMap.xLength + x], resampledHeightMap[px, pz]);
                                 }
@@ -1062,9 +1063,10 @@ namespace Fentato.Engine
 
                     // Convert vertices to jitter format and transform them to their model state.
                     Vector3[] vertexData = new Vector3[part.NumVertices];
-                    // Reading Vector3 with no stride assumes the buffer holds only positions,
-                    // packed together.
-                    part.VertexBuffer.GetData<Vector3>(vertexData, 0, part.NumVertices);
+                    // Reading with the stride from the part's vertex offset pulls only the
+                    // leading Vector3, the position, out of each vertex.
+                    part.VertexBuffer.GetData<Vector3>(part.VertexOffset * part.VertexBuffer.VertexDeclaration.VertexStride, vertexData, 0,
+                        part.NumVertices, part.VertexBuffer.VertexDeclaration.VertexStride);
                     for (int j = 0; j < vertexData.Length; j++)
                     {
                         // Update vertices in place such that re-use of the same vertex data variable is possible
@@ -1088,7 +1090,7 @@ namespace Fentato.Engine
                         int[] tmp = new int[part.PrimitiveCount * 3];
                         ushort[] tmp2 = new ushort[part.PrimitiveCount * 3];
                         // Indices are read as 16-bit, starting at the part's StartIndex.
-                        part.IndexBuffer.GetData<ushort>(tmp2, part.StartIndex, part.PrimitiveCount * 3);
+                        part.IndexBuffer.GetData<ushort>(part.StartIndex * sizeof(ushort), tmp2, 0, part.PrimitiveCount * 3);
                         for (int ns = 0; ns < part.PrimitiveCount * 3; ++ns)
                         {
                             tmp[ns] = (int)tmp2[ns];

@@ -958,7 +958,7 @@ namespace Fentato.Engine
         
         void ReceiveGhostEnd(GameTime gameTime, NetworkGamer fromSender)
         {
-            if (!receiveGhostBuffers.ContainsKey(fromSender) || receiveGhostBuffers[fromSender].Corrupted)
+            if (!receiveGhostBuffers.ContainsKey(fromSender) || receiveGhostBuffers[fromSender].Corrupted || !globalNewEventGamerGhosts.ContainsKey(receiveGhostBuffers[fromSender].Event))
             {
                 Trace.WriteLine("Unexpected ghost end data or corrupted receive buffer");
                 return;

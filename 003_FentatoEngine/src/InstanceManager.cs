@@ -679,7 +679,8 @@ namespace Fentato.Engine
         {
             foreach (InstanceContainer container in containerList)
             {
-                RenderManager.Instance.Submit(container.sceneObject);
+                if (container != null)
+                    RenderManager.Instance.Submit(container.sceneObject);
             }
         }
 
@@ -703,7 +704,8 @@ namespace Fentato.Engine
         {
             foreach (InstanceContainer container in containerList)
             {
-                RenderManager.Instance.Remove(container.sceneObject);
+                if (container != null)
+                    RenderManager.Instance.Remove(container.sceneObject);
             }
         }
 
@@ -733,7 +735,8 @@ namespace Fentato.Engine
         {
             foreach (InstanceContainer container in containerList)
             {
-                container.Dispose();
+                if (container != null)
+                    container.Dispose();
             }
             containerList.Clear();
         }

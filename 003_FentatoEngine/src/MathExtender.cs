@@ -46,7 +46,14 @@ namespace Fentato.Engine {
                 throw new OverflowException("Try making BigInt for higher Fibonacci numbers");
             }
 
-            return (Int64)Math.Floor((Math.Pow(PHI, n) / SQRT5) + 0.5);
+            Int64 a = 0, b = 1;
+            for (Int32 i = 1; i < n; i++) {
+                Int64 t = a + b;
+                a = b;
+                b = t;
+            }
+
+            return n <= 0 ? 0 : b;
         }
 
         /// <summary>

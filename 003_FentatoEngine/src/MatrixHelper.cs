@@ -26,7 +26,7 @@ namespace Fentato.Engine
             {
                 // In the near-vertical case yaw comes from the left axis and roll is fixed at
                 // zero, since yaw and roll cannot be separated there.
-                yaw = (float)Math.Atan2(left.Z, -left.X);
+                yaw = (float)Math.Atan2(-left.Z, left.X);
                 pitch = (float)Math.Atan2(-forward.Y, xzLength);
                 roll = 0.0f;
             }
@@ -62,6 +62,14 @@ namespace Fentato.Engine
             // inputs are unit length; e.g. v0=(1,0,0), v1=(0,1,0), t=0.5 gives theta=π/2 and
             // result (0.707,0.707,0).
             Vector3 v2 = v1 - v0 * dot;
+            if (dot < -0.9995f)
+            {
+                // Nearly opposite inputs leave no usable perpendicular component, so any
+                // direction perpendicular to v0 is taken instead.
+                Vector3 a = Vector3.Cross(v0, Vector3.UnitX);
+                Vector3 b = Vector3.Cross(v0, Vector3.UnitY);
+                v2 = a.LengthSquared() > b.LengthSquared() ? a : b;
+            }
             v2.Normalize();
 
             Vector3 InterpolatedVector = v0 * (float)System.Math.Cos(interp) + v2 * (float)System.Math.Sin(interp);

@@ -42,6 +42,8 @@ namespace AvaGlide.Tests
             Glider glider = run.Glider;
             float ground = GroundBelow(300, -1000);
             RuleRun.Aim(glider, new Vector3(300, ground, -1000), Vector3.Down, 60, 120);
+            // Straight down, the glider keeps the up it was given (its yaw read from the right axis).
+            Assert.True(Vector3.Dot(glider.Orientation.Up, Vector3.Backward) > 0.99f);
 
             Assert.True(RuleRun.PlayUntil(game, () => glider.Crashed, GameDriver.Seconds(10)));
 

@@ -69,7 +69,7 @@ namespace AvaGlide.Tests
         public static void Aim(Glider glider, Vector3 at, Vector3 heading, float before, float speed)
         {
             heading.Normalize();
-            Vector3 up = Math.Abs(heading.Y) > 0.9f ? Vector3.Forward : Vector3.Up;
+            Vector3 up = Math.Abs(heading.Y) > 0.9f ? Vector3.Backward : Vector3.Up;
             glider.ReInitialize(Matrix.CreateWorld(at - heading * before, -heading, up), heading * speed);
         }
 

@@ -218,8 +218,8 @@ namespace Fentato.Engine {
         /// <summary>
         /// The desired point is the radius plus sine variance, rotated about orbitAxis by the orbit
         /// angle, then shifted by the varied origin. The target gets the same shift but no
-        /// rotation. Example: radius (0,0,100), axis Up, orbitTime 60, timer 15 gives (100,0,0)
-        /// before the origin shift.
+        /// rotation. Example: radius (0,0,100), axis Up, orbitTime 60, CounterClockwise, timer 15
+        /// gives (100,0,0) before the origin shift.
         /// </summary>
         private void CalculateDesiredPositionAndTarget(float timer, out Vector3 desiredPosition, out Vector3 nextTarget) {
             // create the circular transformations
@@ -230,7 +230,7 @@ namespace Fentato.Engine {
                 orbitRadius.Z + (orbitRadiusVariance.Z * (float)Math.Sin(timer / orbitRadiusVarianceTime.Z))
             );
             // rotate our desired position based off the angle we are in the orbit
-            desiredPosition = Vector3.Transform(desiredPosition, Matrix.CreateFromAxisAngle(orbitAxis, (timer / orbitTime) * MathHelper.TwoPi));
+            desiredPosition = Vector3.Transform(desiredPosition, Matrix.CreateFromAxisAngle(orbitAxis, (float)orbitDirection * (timer / orbitTime) * MathHelper.TwoPi));
 
             nextTarget = new Vector3
             (

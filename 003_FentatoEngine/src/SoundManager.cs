@@ -286,6 +286,7 @@ namespace Fentato.Engine
 
                     // update the 3D effects
                     listener = GetClosestListener(this.soundEmitters[i].Position, this.listenerIndices[i], SoundManager.LISTENER_HYSTERISIS_DISTANCE_SQUARED);
+                    this.listenerIndices[i] = Array.IndexOf(this.audioListeners, listener);
                     this.cues[i].Apply3D(listener, this.soundEmitters[i]);
                 }
                 else
@@ -545,6 +546,8 @@ namespace Fentato.Engine
         {
             // ambientIndex must lie in 0 to maxAmbientTracks - 1. The start value is stored so the
             // first callback result is only sent if it differs by more than the threshold.
+            if (this.ambientCues[ambientIndex] != null)
+                this.ambientCues[ambientIndex].Stop(AudioStopOptions.Immediate);
             this.ambientCues[ambientIndex] = this.soundBank.GetCue(cueName);
             this.ambientVariableCallbacks[ambientIndex] = variableCallback;
             this.ambientVariableNames[ambientIndex] = variableName;

@@ -269,9 +269,12 @@ namespace Fentato.Engine
                     {
                         // Set before Load so ReadPlayerSettings stores into the main player's
                         // slot.
-                        readingPlayer = mainPlayer;
-                        saveDevice.Load(storageContainer, playerSettingsFile,
-                            new FileAction(ReadPlayerSettings));
+                        lock (playerSaveDevices)
+                        {
+                            readingPlayer = mainPlayer;
+                            saveDevice.Load(storageContainer, playerSettingsFile,
+                                new FileAction(ReadPlayerSettings));
+                        }
                     }
                     else
                         playerSettings[(int)mainPlayer] = PlayerSavedSettings.Defaults();
@@ -321,16 +324,18 @@ namespace Fentato.Engine
             try
             {
                 Trace.WriteLine("request playerSaveDevices");
+                lock (saveDevice)
                 lock (playerSaveDevices)
                 {
                     Trace.WriteLine("locked playerSaveDevices");
-                    if (playerSaveDevices[(int)player].FileExists(
+                    ISaveDevice device = player == mainPlayer ? saveDevice : playerSaveDevices[(int)player];
+                    if (device.FileExists(
                         storageContainer, awardsFile))
                     {
                         // This tells the read callback which player is loading. ReadPlayerAwards
                         // itself only fills the shared awards field.
                         readingPlayer = player;
-                        playerSaveDevices[(int)player].
+                        device.
                             Load(storageContainer, awardsFile, new FileAction(ReadPlayerAwards));
                         // Returns a copy so callers never hold a reference to the shared field
                         // that the next load will replace.
@@ -349,9 +354,12 @@ namespace Fentato.Engine
         // Saves the awards for a player.
         public void SavePlayerAwards(PlayerIndex player, List<string> awards)
         {
+            if (!HasValidPlayerStorageDevice(player))
+                return;
             try
             {
                 Trace.WriteLine("request playerSaveDevices");
+                lock (saveDevice)
                 lock (playerSaveDevices)
                 {
                     Trace.WriteLine("locked playerSaveDevices");
@@ -361,7 +369,8 @@ namespace Fentato.Engine
                     // This copies the list, so later changes to the caller's list can't alter what
                     // gets written.
                     this.awards = new List<string>(awards);
-                    playerSaveDevices[(int)player].
+                    ISaveDevice device = player == mainPlayer ? saveDevice : playerSaveDevices[(int)player];
+                    device.
                         Save(storageContainer, awardsFile, new FileAction(WritePlayerAwards));
                 }
             }

@@ -22,7 +22,7 @@ namespace AvaGlide.Tests
         const string Fault = "A fault in a game component (AvaGlide.Tests)";
 
         [Fact]
-        public void Job18_AnUnhandledErrorShowsTheErrorScreen()
+        public void AnUnhandledErrorShowsTheErrorScreen()
         {
             ProcessStartInfo start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet");
             start.ArgumentList.Add(typeof(ErrorScreenJobTests).Assembly.Location);

@@ -16,8 +16,8 @@ using AvaGlide.Gameplay;
 namespace AvaGlide.Tests
 {
     /// <summary>
-    /// The jobs of the menus around the game (PLAN.md "The jobs" 1, 13, 14, 16, 17), played
-    /// through the program's own AvaGlide game with the keyboard and pad.
+    /// The jobs of the menus around the game, played through the program's own AvaGlide game
+    /// with the keyboard and pad.
     /// </summary>
     [Collection(GameCollection.Name)]
     public class FrontEndJobTests
@@ -43,7 +43,7 @@ namespace AvaGlide.Tests
         }
 
         [Fact]
-        public void Job01_StartShowsTheMainMenuOverTheBackgroundWorld()
+        public void StartShowsTheMainMenuOverTheBackgroundWorld()
         {
             // Splashes, then the title, whose "Press Start" took Enter, then the main menu.
             Assert.False(GameDriver.Field<bool>(game.Game, "splashing"));
@@ -77,7 +77,7 @@ namespace AvaGlide.Tests
         }
 
         [Fact]
-        public void Job13_OptionsAreSavedAndReadAtTheNextStart()
+        public void OptionsAreSavedAndReadAtTheNextStart()
         {
             PlayerSavedSettings player = StorageManager.Instance.PlayerSettings[0];
             int invertY = player.invertY;
@@ -127,7 +127,7 @@ namespace AvaGlide.Tests
         }
 
         [Fact]
-        public void Job14_HowToPlayControlsAndCredits()
+        public void HowToPlayControlsAndCredits()
         {
             // How To Play pages through its 23 pages, wrapping at the ends.
             OpenHelpAndOptions("How To Play");
@@ -173,7 +173,7 @@ namespace AvaGlide.Tests
         }
 
         [Fact]
-        public void Job16_TrialLocksAllButNovRingRushInRedRockRavine()
+        public void TrialLocksAllButNovRingRushInRedRockRavine()
         {
             Assert.True(Guide.IsTrialMode);
 
@@ -217,7 +217,7 @@ namespace AvaGlide.Tests
         }
 
         [Fact]
-        public void Job16_TrialShowsTheUpsellAfterARun()
+        public void TrialShowsTheUpsellAfterARun()
         {
             // Nov Ring Rush in Red Rock Ravine, flown into the ground until the run is over.
             game.Select("Single Player");
@@ -251,7 +251,7 @@ namespace AvaGlide.Tests
         }
 
         [Fact]
-        public void Job17_ExitSavesTheScoresAndEndsTheProgram()
+        public void ExitSavesTheScoresAndEndsTheProgram()
         {
             // Exit Game saves the scores, then asks.
             string scores = StorageFile("local_scores.dat");

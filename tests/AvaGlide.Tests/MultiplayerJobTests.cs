@@ -15,9 +15,8 @@ using AvaGlide.HUD;
 namespace AvaGlide.Tests
 {
     /// <summary>
-    /// The jobs of several players and of the high scores (PLAN.md "The jobs" 10, 11, 12, 15,
-    /// 19), played through the program's own AvaGlide game behind the purchase, with a second
-    /// pad for player two.
+    /// The jobs of several players and of the high scores, played through the program's own
+    /// AvaGlide game behind the purchase, with a second pad for player two.
     /// </summary>
     [Collection(GameCollection.Name)]
     public class MultiplayerJobTests
@@ -198,7 +197,7 @@ namespace AvaGlide.Tests
         #endregion
 
         [Fact]
-        public void Job10_SplitScreenVersus()
+        public void SplitScreenVersus()
         {
             Guide.SimulateTrialMode = false;
             try
@@ -253,7 +252,7 @@ namespace AvaGlide.Tests
         }
 
         [Fact]
-        public void Job10_SplitScreenCoopWithRespawnChoice()
+        public void SplitScreenCoopWithRespawnChoice()
         {
             Guide.SimulateTrialMode = false;
             try
@@ -321,7 +320,7 @@ namespace AvaGlide.Tests
         }
 
         [Fact]
-        public void Job11_HotSeatTurnsResultsAndGhost()
+        public void HotSeatTurnsResultsAndGhost()
         {
             Guide.SimulateTrialMode = false;
             try
@@ -423,7 +422,7 @@ namespace AvaGlide.Tests
         }
 
         [Fact]
-        public void Job12_ScoreboardsLevelEventFilterPagesAndFindMe()
+        public void ScoreboardsLevelEventFilterPagesAndFindMe()
         {
             // Scores of thirteen other pilots and Player 1's, as an earlier session left them in
             // the global scores file, read at a start.
@@ -511,7 +510,7 @@ namespace AvaGlide.Tests
         }
 
         [Fact]
-        public void Job15_ScoresAndGhostsAreSavedAndReadAtTheNextStart()
+        public void ScoresAndGhostsAreSavedAndReadAtTheNextStart()
         {
             Guide.SimulateTrialMode = false;
             try
@@ -572,7 +571,7 @@ namespace AvaGlide.Tests
         }
 
         [Fact]
-        public void Job19_HighScoreExchangeRunsAgainstTheNetStandIn()
+        public void HighScoreExchangeRunsAgainstTheNetStandIn()
         {
             Guide.SimulateTrialMode = false;
             HighscoreComponent scores = HighscoreComponent.Instance;

@@ -9,7 +9,7 @@ using Xunit;
 namespace AvaGlide.Tests
 {
     /// <summary>
-    /// Particles (issue 6): the glider's wing trail, a system of the game's own on the DPSF
+    /// Particles: the glider's wing trail, a system of the game's own on the DPSF
     /// stand-in, emits, ages its particles through its own event functions and lets them expire.
     /// </summary>
     [Collection(GameCollection.Name)]

@@ -13,7 +13,7 @@ using AvaGlide.Gameplay;
 namespace AvaGlide.Tests
 {
     /// <summary>
-    /// Physics through the engine's CollisionManager (issue 5): contacts with the terrain, rays
+    /// Physics through the engine's CollisionManager: contacts with the terrain, rays
     /// down to it, and a crate body held to another by a point constraint. Uses the terrain of the
     /// world behind the main menu, in collision units.
     /// </summary>

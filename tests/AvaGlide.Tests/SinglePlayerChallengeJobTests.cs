@@ -19,7 +19,7 @@ namespace AvaGlide.Tests
     public partial class SinglePlayerJobTests
     {
         [Fact]
-        public void Job04_RingRush()
+        public void RingRush()
         {
             // Nov Ring Rush, the trial's event: the countdown holds the glider at the start.
             List<string> countdown = new List<string>();
@@ -111,7 +111,7 @@ namespace AvaGlide.Tests
         }
 
         [Fact]
-        public void Job05_Delivery()
+        public void Delivery()
         {
             Purchased(() =>
             {
@@ -166,7 +166,7 @@ namespace AvaGlide.Tests
         }
 
         [Fact]
-        public void Job06_Collector()
+        public void Collector()
         {
             Purchased(() =>
             {
@@ -209,7 +209,7 @@ namespace AvaGlide.Tests
         }
 
         [Fact]
-        public void Job07_GhostsAreRecordedChosenAndRaced()
+        public void GhostsAreRecordedChosenAndRaced()
         {
             // A timed run (Nov Ring Rush, the trial's event) records the flight; the finished run
             // saves its score with the ghost.
@@ -275,7 +275,7 @@ namespace AvaGlide.Tests
         }
 
         [Fact]
-        public void Job08_InFlight()
+        public void InFlight()
         {
             // The first play of an event shows its How To Play (with the basics on a first play
             // at all); Right pages through it and past its last page starts the game.

@@ -16,7 +16,7 @@ using AvaGlide.HUD;
 namespace AvaGlide.Tests
 {
     /// <summary>
-    /// The single-player jobs (PLAN.md "The jobs" 2-9), played through the program's own AvaGlide
+    /// The single-player jobs, played through the program's own AvaGlide
     /// game: the menus with the keyboard, the flight with the virtual pad. Flight frames skip their
     /// Draw (Game.SuppressDraw), which the game's rules do not need.
     /// </summary>
@@ -232,7 +232,7 @@ namespace AvaGlide.Tests
         #endregion
 
         [Fact]
-        public void Job02_LevelEventAndChallengeInfoLeadToTheRun()
+        public void LevelEventAndChallengeInfoLeadToTheRun()
         {
             Purchased(() =>
             {
@@ -299,7 +299,7 @@ namespace AvaGlide.Tests
         }
 
         [Fact]
-        public void Job03_FreeFlight()
+        public void FreeFlight()
         {
             Purchased(() =>
             {
@@ -327,7 +327,7 @@ namespace AvaGlide.Tests
         }
 
         [Fact]
-        public void Job09_PauseResumeRestartAndQuit()
+        public void PauseResumeRestartAndQuit()
         {
             GameplayScreen run = StartRun(0, 0, "Nov Ring Rush");
             Glider glider = Glider(run);
@@ -376,7 +376,7 @@ namespace AvaGlide.Tests
         }
 
         /// <summary>
-        /// Issue 9: every world, in each weather, with every event's game items, loads through the
+        /// Every world, in each weather, with every event's game items, loads through the
         /// game's own screens (their LoadContent: ChallengeManager's item locators, WorldManager's
         /// world, the challenge) and unloads; solo events in a GameplayScreen, co-op ones in a
         /// GameplaySplitScreen.

@@ -90,7 +90,7 @@ namespace DPSF.ParticleSystems
         /// <param name="cContentManager">The game's loaded content manager.</param>
         public override void AutoInitialize(GraphicsDevice cGraphicsDevice, ContentManager cContentManager, SpriteBatch spriteBatch)
         {
-            int emitterParticlesPER_SEC = 225;
+            int emitterMaxSprites = 225;
             float emitRadiusBaseK = 1.2f;
 
             sizeMin = 6;
@@ -100,14 +100,14 @@ namespace DPSF.ParticleSystems
             // larger puffs, e.g. 225 becomes 112 particles.
             if (GamerManager.Instance != null && GamerManager.Instance.SplitScreen)
             {
-                emitterParticlesPER_SEC = (int)((float)emitterParticlesPER_SEC / 2f);
+                emitterMaxSprites = emitterMaxSprites / 2;
                 emitRadiusBaseK = 0.5f;
 
                 sizeMin = 8;
                 sizeMax = 10;
             }
             // Call the particle system with the proper parameters so that it can initialize itself.
-            this.InitializeSpriteParticleSystem(cGraphicsDevice, cContentManager, emitterParticlesPER_SEC, emitterParticlesPER_SEC, ParticleTextures.SmokeTexture, spriteBatch);
+            this.InitializeSpriteParticleSystem(cGraphicsDevice, cContentManager, emitterMaxSprites, emitterMaxSprites, ParticleTextures.SmokeTexture, spriteBatch);
 
             // Set the memory management to automatic after we have finished initializing
             this.AutoMemoryManagerSettings.MemoryManagementMode = AutoMemoryManagerModes.Automatic;

@@ -161,7 +161,7 @@ namespace DPSF.ParticleSystems
         public override void AutoInitialize(GraphicsDevice cGraphicsDevice, ContentManager cContentManager,
             SpriteBatch spriteBatch)
         {
-            int maxParticles = maxParticles = 72;
+            int maxParticles = 72;
             int renderRate = 60;
             int ppf = 60;
 

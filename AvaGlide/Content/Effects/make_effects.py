@@ -6,7 +6,7 @@
       instance matrix in BLENDWEIGHT0-3, tint in COLOR0), a spiral ribbon of radius and height 1
 The effects are GLSL in MonoGame's compiled effect format (MGFX v10, OpenGL), which mgfxc would
 write from HLSL but cannot run here. Content.mgcb copies the outputs; the build does not run this.
-Rerun after a change:  python3 002_AvaGlide/Content/Effects/make_effects.py
+Rerun after a change:  python3 AvaGlide/Content/Effects/make_effects.py
 """
 import math, os, struct, zlib
 

@@ -3,7 +3,7 @@
 AvaGlide2.xgs (categories and variables), Wave Bank.xwb (one short silent wave) and
 Sound Bank.xsb (every cue the game plays, each on that wave, in its category; music, wind,
 ambience and thermal cues loop). Content.mgcb copies them; the build does not run this.
-Rerun after a change:  python3 002_AvaGlide/Content/Sound/make_sound.py
+Rerun after a change:  python3 AvaGlide/Content/Sound/make_sound.py
 """
 import os, struct
 

@@ -7,7 +7,7 @@
   bundled native library needs glibc 2.38 and does not load on Debian 12, so the models are
   written here directly.
 - Models/<World>/Props/Rock_Collision.xnb: the rocks' collision (Model.Tag, a List<CollisionMesh> of
-  001_CollisionMeshTypes), read by MonoGame's list and reflective readers.
+  CollisionMeshTypes), read by MonoGame's list and reflective readers.
 - Textures/HUD/SpriteSheet.xnb, textures/HUD/CompassSpriteSheet.xnb, Animations/*.xnb and the
   SunBurn Lights/Environment per world and weather: data for the readers of the stand-ins in
   stubs/ (SpriteSheetRuntime, CustomAvatarAnimation through MonoGame's reflective reader, SunBurn).
@@ -271,7 +271,7 @@ def single(m, rgb, name="Mesh"):
     return model([(name, 0, m, rgb)])
 
 
-# ---- prop collision: Model.Tag as List<CollisionMesh> (001_CollisionMeshTypes) for MonoGame's list and reflective readers
+# ---- prop collision: Model.Tag as List<CollisionMesh> (CollisionMeshTypes) for MonoGame's list and reflective readers
 COLLISION_SCALE = 0.2  # AvaGlide.COLLISION_SCALE: the engine scales the points by the instance's scale only
 COLLISION_READERS = ["ListReader`1[[CollisionMeshTypes.CollisionMesh, CollisionMeshTypes]]",
                      "ReflectiveReader`1[[CollisionMeshTypes.CollisionMesh, CollisionMeshTypes]]",

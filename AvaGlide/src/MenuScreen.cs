@@ -276,10 +276,8 @@ namespace AvaGlide
                     // Backing out forgets the position, so the next visit starts at the first
                     // available entry.
                     lastSelectedEntries[className] = SELECT_FIRST_AVAILABLE;
+                    ExitScreen();
                 }
-                // The screen exits even when canCancel is false; that flag only mutes the sound
-                // and keeps the remembered entry.
-                ExitScreen();
             }
         }
         protected void OnCancel(object sender, PlayerIndexEventArgs e)
